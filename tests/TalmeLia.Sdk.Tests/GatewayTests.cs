@@ -134,7 +134,8 @@ namespace TalmeLia.Sdk.Tests
         {
             var h = new FakeHandler(200, Envelope("{\"verification\":{\"authority\":\"A1\",\"amount\":5}}", 102, false))
                 .Then(422, "{\"success\":false,\"status_code\":103,\"message\":\"not paid\",\"data\":{}}")
-                .Then(422, "{\"success\":false,\"status_code\":103,\"data\":{},\"error\":{\"code\":\"NOT_PAID\"}}");
+                .Then(422, "{\"success\":false,\"status_code\":103,\"data\":{},\"error\":{\"code\":\"NOT_PAID\"}}")
+                .Then(422, "{\"success\":false,\"data\":{}}");
             var c = Client(h);
 
             Verification got = await c.GetVerificationAsync("A1");
@@ -151,6 +152,7 @@ namespace TalmeLia.Sdk.Tests
             var e = await Assert.ThrowsAsync<TalmeLiaException>(() => c.RetryVerificationAsync("A1"));
             Assert.Equal("NOT_PAID", e.ErrorCode);
             Assert.Equal(422, e.HttpStatus);
+            Assert.Equal("422", (await Assert.ThrowsAsync<TalmeLiaException>(() => c.RetryVerificationAsync("A1"))).ErrorCode);
         }
 
         [Fact]
