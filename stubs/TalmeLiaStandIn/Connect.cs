@@ -240,7 +240,7 @@ namespace TalmeLia.StandIn
                     { "rotated", rotated }
                 };
                 if (StandIn.Bool(b, "withSignatureKey")) answer["signatureKey"] = t.SignatureKey;
-                if (rotated) answer["previousTokenExpiresAt"] = DateTime.UtcNow.AddHours(24).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+                if (rotated) answer["previousTokenExpiresAt"] = StandIn.Iso(DateTime.UtcNow.AddHours(24));
                 return Results.Json(answer);
             }));
         }

@@ -259,7 +259,7 @@ namespace TalmeLia.StandIn
             { "gateway_url", p.GatewayUrl },
             { "status", p.Status },
             { "ref_id", p.RefId },
-            { "created_at", p.Created.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) },
+            { "created_at", StandIn.Iso(p.Created) },
             { "updated_at", p.UpdatedAt }
         };
 

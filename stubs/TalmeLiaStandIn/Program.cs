@@ -75,7 +75,9 @@ namespace TalmeLia.StandIn
 
         internal static string RandomHex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
 
-        internal static string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        internal static string Now() => Iso(DateTime.UtcNow);
+
+        internal static string Iso(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>The Bearer token of the request, or null.</summary>
         internal static string Bearer(HttpContext ctx)
