@@ -41,9 +41,9 @@ namespace TalmeLia.Sdk
         /// </summary>
         internal static HttpClient Resolve(HttpMessageHandler? handler)
         {
-            // A new HttpClient is built over the caller's handler, so the handler's lifetime stays
-            // with whoever owns it.
-            return handler == null ? Shared : new HttpClient(handler);
+            // A new HttpClient is built over the caller's handler without taking ownership of it,
+            // so disposing the client leaves the handler's lifetime with whoever owns it.
+            return handler == null ? Shared : new HttpClient(handler, disposeHandler: false);
         }
 
         /// <summary>هدرهای استاندارد SDK (Accept جیسون + User-Agent).</summary>
