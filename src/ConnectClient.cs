@@ -96,7 +96,7 @@ namespace TalmeLia.Sdk
             // Only confidential clients are supported, so a missing id or secret fails here rather
             // than at the first token call.
             if (options == null || string.IsNullOrEmpty(options.ClientId) || string.IsNullOrEmpty(options.ClientSecret))
-                throw new TalmeLiaException("clientId و clientSecret الزامی‌اند (فقط کلاینت محرمانه پشتیبانی می‌شود).", -2);
+                throw new TalmeLiaException("clientId و clientSecret الزامی‌اند (فقط کلاینت محرمانه پشتیبانی می‌شود).", ErrorKind.InvalidInput);
             _clientId = options.ClientId;
             _clientSecret = options.ClientSecret;
             _redirectUri = options.RedirectUri ?? string.Empty;
@@ -106,7 +106,7 @@ namespace TalmeLia.Sdk
             _authorizeEndpoint = string.IsNullOrEmpty(options.AuthorizeEndpoint) ? DefaultAuthorizeEndpoint : options.AuthorizeEndpoint;
             _authMethod = string.IsNullOrEmpty(options.AuthMethod) ? AuthMethodBasic : options.AuthMethod;
             if (_authMethod != AuthMethodBasic && _authMethod != AuthMethodPost)
-                throw new TalmeLiaException("authMethod باید client_secret_basic یا client_secret_post باشد.", -2);
+                throw new TalmeLiaException("authMethod باید client_secret_basic یا client_secret_post باشد.", ErrorKind.InvalidInput);
             // A zero or negative timeout falls back to 20 seconds instead of producing a zero
             // TimeSpan.
             _timeout = TimeSpan.FromSeconds(options.TimeoutSeconds > 0 ? options.TimeoutSeconds : 20);

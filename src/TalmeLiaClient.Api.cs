@@ -16,11 +16,11 @@ namespace TalmeLia.Sdk
             // A validation failure here carries code -2 but no Details["field"], unlike
             // Validation().
             if (p == null || p.Amount <= 0)
-                throw new TalmeLiaException("پارامتر «amount» الزامی است.", -2);
+                throw new TalmeLiaException("پارامتر «amount» الزامی است.", ErrorKind.InvalidInput);
             if (string.IsNullOrEmpty(p.OrderId))
-                throw new TalmeLiaException("پارامتر «order_id» الزامی است.", -2);
+                throw new TalmeLiaException("پارامتر «order_id» الزامی است.", ErrorKind.InvalidInput);
             if (string.IsNullOrEmpty(p.CallbackUrl))
-                throw new TalmeLiaException("پارامتر «callback_url» الزامی است.", -2);
+                throw new TalmeLiaException("پارامتر «callback_url» الزامی است.", ErrorKind.InvalidInput);
 
             var body = new Dictionary<string, object>
             {
@@ -374,9 +374,9 @@ namespace TalmeLia.Sdk
         {
             // A null params object is reported as a missing authority.
             if (p == null || string.IsNullOrEmpty(p.Authority))
-                throw new TalmeLiaException("پارامتر «authority» الزامی است.", -2);
+                throw new TalmeLiaException("پارامتر «authority» الزامی است.", ErrorKind.InvalidInput);
             if (string.IsNullOrEmpty(p.Reason))
-                throw new TalmeLiaException("پارامتر «reason» الزامی است.", -2);
+                throw new TalmeLiaException("پارامتر «reason» الزامی است.", ErrorKind.InvalidInput);
 
             var body = new Dictionary<string, object>
             {

@@ -60,7 +60,7 @@ namespace TalmeLia.Sdk
         /// </summary>
         internal static TalmeLiaException Validation(string message, string field = null)
         {
-            var ex = new TalmeLiaException(message, -2);
+            var ex = new TalmeLiaException(message, ErrorKind.InvalidInput);
             if (field != null)
                 ex.Details["field"] = field;
             return ex;
