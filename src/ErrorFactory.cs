@@ -218,7 +218,7 @@ namespace TalmeLia.Sdk
             if (DateTimeOffset.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset d))
             {
                 double secs = Math.Ceiling((d - DateTimeOffset.UtcNow).TotalSeconds);
-                return (int)Math.Max(0, Math.Min(secs, 2147483647.0));
+                return (int)Math.Max(0, Math.Min(secs, int.MaxValue));
             }
             // An unparseable header yields null rather than zero, so callers can tell "no hint"
             // from "retry now".

@@ -27,7 +27,7 @@ namespace TalmeLia.Sdk
     /// </summary>
     internal static class Transport
     {
-        internal const string UserAgent = "TalmeLia-DotNet-SDK/1.1.0";
+        internal const string UserAgent = "TalmeLia-DotNet-SDK/" + TalmeLiaClient.SdkVersion;
 
         /// <summary>
         /// The shared client is never disposed. Callers that pass a handler get a new client each
