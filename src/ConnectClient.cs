@@ -88,7 +88,7 @@ namespace TalmeLia.Sdk
         private readonly string _authMethod;
         private readonly TimeSpan _timeout;
 
-        public ConnectClient(ConnectOptions options) : this(options, (HttpMessageHandler)null)
+        public ConnectClient(ConnectOptions options) : this(options, null)
         { }
 
         public ConnectClient(ConnectOptions options, HttpMessageHandler handler)
@@ -138,7 +138,7 @@ namespace TalmeLia.Sdk
         }
 
         public string AuthorizationUrl(IEnumerable<string> scope, string state, string codeChallenge)
-            => AuthorizationUrl(scope == null ? string.Empty : string.Join(" ", System.Linq.Enumerable.ToArray(scope)), state, codeChallenge);
+            => AuthorizationUrl(scope == null ? string.Empty : string.Join(" ", scope), state, codeChallenge);
 
         /// <summary>ساخت URL اجازه (response_type=code + PKCE).</summary>
         public string AuthorizationUrl(string scope, string state, string codeChallenge)
@@ -239,7 +239,7 @@ namespace TalmeLia.Sdk
         /// <summary>تازه‌سازی توکن با refresh_token.</summary>
         public Task<TokenResponse> RefreshTokenAsync(string refreshToken) => RefreshCoreAsync(refreshToken, null);
         public Task<TokenResponse> RefreshTokenAsync(string refreshToken, IEnumerable<string> scope)
-            => RefreshCoreAsync(refreshToken, scope == null ? null : string.Join(" ", System.Linq.Enumerable.ToArray(scope)));
+            => RefreshCoreAsync(refreshToken, scope == null ? null : string.Join(" ", scope));
         public Task<TokenResponse> RefreshTokenAsync(string refreshToken, string scope) => RefreshCoreAsync(refreshToken, scope);
 
         private async Task<TokenResponse> RefreshCoreAsync(string refreshToken, string scope)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json;
 
@@ -71,10 +72,10 @@ namespace TalmeLia.Sdk
             {
                 JsonElement messages;
                 string msg;
-                System.Collections.Generic.List<string> list = null;
+                List<string> list = null;
                 if (JsonUtil.TryProp(json, "message", out messages) && messages.ValueKind == JsonValueKind.Array)
                 {
-                    list = new System.Collections.Generic.List<string>();
+                    list = new List<string>();
                     foreach (var m in messages.EnumerateArray())
                         list.Add(JsonUtil.StrOf(m) ?? string.Empty);
                     // Messages are joined with the Persian comma, e.g. ["a","b"] gives "a، b"; the
@@ -289,7 +290,7 @@ namespace TalmeLia.Sdk
             JsonElement v;
             if (!TryProp(e, name, out v)) return null;
             if (v.ValueKind == JsonValueKind.Number)
-                return v.TryGetInt64(out long l) ? (long?)l : (long?)v.GetDouble();
+                return v.TryGetInt64(out long l) ? l : (long?)v.GetDouble();
             long n;
             if (v.ValueKind == JsonValueKind.String &&
                 long.TryParse(v.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return n;
@@ -332,16 +333,16 @@ namespace TalmeLia.Sdk
                 case JsonValueKind.False: return false;
                 case JsonValueKind.Object: return ToDict(el);
                 case JsonValueKind.Array:
-                    var list = new System.Collections.Generic.List<object>();
+                    var list = new List<object>();
                     foreach (var x in el.EnumerateArray()) list.Add(ToObject(x));
                     return list;
                 default: return null;
             }
         }
 
-        internal static System.Collections.Generic.Dictionary<string, object> ToDict(JsonElement el)
+        internal static Dictionary<string, object> ToDict(JsonElement el)
         {
-            var dict = new System.Collections.Generic.Dictionary<string, object>();
+            var dict = new Dictionary<string, object>();
             // Non-objects give an empty dictionary, so callers can always index or add to the
             // result.
             if (el.ValueKind != JsonValueKind.Object) return dict;

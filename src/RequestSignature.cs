@@ -123,14 +123,14 @@ namespace TalmeLia.Sdk
         {
             // An empty timestamp or nonce counts as missing. The values generated here are the
             // same ones that are signed and then sent in the headers.
-            string ts = string.IsNullOrEmpty(timestamp) ? RequestSignature.UnixNow().ToString(CultureInfo.InvariantCulture) : timestamp!;
-            string nn = string.IsNullOrEmpty(nonce) ? RequestSignature.GenerateNonce() : nonce!;
+            string ts = string.IsNullOrEmpty(timestamp) ? UnixNow().ToString(CultureInfo.InvariantCulture) : timestamp!;
+            string nn = string.IsNullOrEmpty(nonce) ? GenerateNonce() : nonce!;
             return new Dictionary<string, string>
             {
-                { "X-Signature-Version", RequestSignature.Version },
+                { "X-Signature-Version", Version },
                 { "X-Timestamp", ts },
                 { "X-Nonce", nn },
-                { "X-Signature", RequestSignature.Sign(secretKey, method, path, rawQuery, ts, nn, body) }
+                { "X-Signature", Sign(secretKey, method, path, rawQuery, ts, nn, body) }
             };
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -265,7 +266,7 @@ namespace TalmeLia.Sdk
         public async Task<HealthStatus> HealthAsync()
         {
             // The health check sits outside "/v2/", is unsigned and has no Authorization header.
-            using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,
+            using (var request = new HttpRequestMessage(HttpMethod.Get,
                 _baseUrl + "/health"))
             {
                 Transport.AddStandardHeaders(request);

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -10,12 +12,12 @@ namespace TalmeLia.Sdk
     internal sealed class HttpResult
     {
         public int Status { get; set; }
-        public System.Text.Json.JsonElement Json { get; set; }
+        public JsonElement Json { get; set; }
         public string? Text { get; set; }
         public string? RetryAfter { get; set; }
 
         /// <summary>آیا body شی JSON بود.</summary>
-        public bool IsObject => Json.ValueKind == System.Text.Json.JsonValueKind.Object;
+        public bool IsObject => Json.ValueKind == JsonValueKind.Object;
 
         /// <summary>خطای typed.</summary>
         public TalmeLiaException ToError() => ErrorFactory.FromJson(Status, Json, RetryAfter);
@@ -61,7 +63,7 @@ namespace TalmeLia.Sdk
 
         /// <summary>
         /// ارسال با timeout مخصوص این فراخوانی: body خام به‌صورت string خوانده و به
-        /// <see cref="System.Text.Json.JsonElement"/> تبدیل می‌شود؛ خطای شبکه/تایم‌اوت به‌صورت
+        /// <see cref="JsonElement"/> تبدیل می‌شود؛ خطای شبکه/تایم‌اوت به‌صورت
         /// <c>TalmeLiaException</c> از نوع ارتباطی پرتاب می‌شود.
         /// </summary>
         internal static async Task<HttpResult> SendAsync(HttpClient http, HttpRequestMessage request, TimeSpan timeout)
@@ -81,7 +83,7 @@ namespace TalmeLia.Sdk
                         status = (int)response.StatusCode;
                         // Only the first Retry-After value is kept. It is stored as raw text, so
                         // it can be either seconds or an HTTP date.
-                        if (response.Headers.TryGetValues("Retry-After", out System.Collections.Generic.IEnumerable<string>? vals))
+                        if (response.Headers.TryGetValues("Retry-After", out IEnumerable<string>? vals))
                         {
                             foreach (string v in vals)
                             {

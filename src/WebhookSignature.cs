@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -35,11 +36,11 @@ namespace TalmeLia.Sdk
                 return false;
             }
             // مقدار خام «data»؛ اگر پیدا نشود کل بدنه.
-            string data = WebhookSignature.ExtractDataField(rawBody ?? string.Empty);
+            string data = ExtractDataField(rawBody ?? string.Empty);
             // A missing event id signs as an empty field, giving a payload like "v2|1700|"
             // followed by "|data".
             string evtId = eventId ?? string.Empty; // هدر غایب = رشتهٔ خالی
-            string expected = WebhookSignature.HmacHex("v2|" + timestamp + "|" + evtId + "|" + data, secret);
+            string expected = HmacHex("v2|" + timestamp + "|" + evtId + "|" + data, secret);
             // Only the received signature is trimmed and lower-cased, so an uppercase hex
             // signature still matches.
             return ConstantTimeEquals(expected, signature.Trim().ToLowerInvariant());
@@ -55,8 +56,8 @@ namespace TalmeLia.Sdk
             string secret, int toleranceSec = 300, long? now = null)
             => ParseCore(rawBody, name => LookupHeader(headers, name), secret, toleranceSec, now);
 
-        /// <summary>تجزیه و تأیید وب‌هوک با <see cref="System.Net.Http.Headers.HttpHeaders"/>.</summary>
-        public static WebhookEvent ParseWebhook(string rawBody, System.Net.Http.Headers.HttpHeaders headers,
+        /// <summary>تجزیه و تأیید وب‌هوک با <see cref="HttpHeaders"/>.</summary>
+        public static WebhookEvent ParseWebhook(string rawBody, HttpHeaders headers,
             string secret, int toleranceSec = 300, long? now = null)
             => ParseCore(rawBody, name => LookupHeader(headers, name), secret, toleranceSec, now);
 
@@ -100,7 +101,7 @@ namespace TalmeLia.Sdk
             return null;
         }
 
-        private static string? LookupHeader(System.Net.Http.Headers.HttpHeaders? headers, string name)
+        private static string? LookupHeader(HttpHeaders? headers, string name)
         {
             if (headers == null) { return null; }
             if (headers.TryGetValues(name, out IEnumerable<string>? vals))
@@ -223,8 +224,8 @@ namespace TalmeLia.Sdk
         /// </summary>
         internal static bool ConstantTimeEquals(string a, string b)
         {
-            byte[] ba = System.Text.Encoding.UTF8.GetBytes(a);
-            byte[] bb = System.Text.Encoding.UTF8.GetBytes(b);
+            byte[] ba = Encoding.UTF8.GetBytes(a);
+            byte[] bb = Encoding.UTF8.GetBytes(b);
             // An early return on length only reveals the length, because the expected length is
             // always 64 hex characters.
             if (ba.Length != bb.Length)
