@@ -87,10 +87,10 @@ namespace TalmeLia.Sdk
                     msg = First(JsonUtil.Str(json, "message"), JsonUtil.Str(json, "error"), "خطای ناشناخته از سرور.");
                 }
                 // A statusCode that does not fit in an int becomes 0.
-                int code0 = statusCode.TryGetInt32(out int c) ? c : 0;
+                int bodyStatus = statusCode.TryGetInt32(out int c) ? c : 0;
                 // The body's statusCode stands in only when the HTTP status is 0.
-                var e = new TalmeLiaException(msg, 0, httpStatus != 0 ? httpStatus : code0, topStatus, false);
-                e.SetCode(CodeText(json, "code") ?? code0.ToString(CultureInfo.InvariantCulture));
+                var e = new TalmeLiaException(msg, 0, httpStatus != 0 ? httpStatus : bodyStatus, topStatus, false);
+                e.SetCode(CodeText(json, "code") ?? bodyStatus.ToString(CultureInfo.InvariantCulture));
                 JsonElement t; JsonElement d2;
                 if (JsonUtil.TryProp(json, "error", out t) && t.ValueKind == JsonValueKind.String) e.Type = OrNull(t.GetString());
                 if (JsonUtil.TryProp(json, "details", out d2) && d2.ValueKind == JsonValueKind.Object) e.Details = JsonUtil.ToDict(d2);

@@ -72,10 +72,10 @@ namespace TalmeLia.Sdk
             string method = Sandbox ? "PUT" : "POST";
             Dictionary<string, object> body = force ? new Dictionary<string, object> { { "force", true } } : null;
             ApiResult r = await RequestAsync(method, "payments/" + Uri.EscapeDataString(authority) + "/cancel", body, null, null, SoftMode.No).ConfigureAwait(false);
-            string ea = JsonUtil.Str(JsonUtil.Nested(r.Data, "transaction"), "authority");
+            string returnedAuthority = JsonUtil.Str(JsonUtil.Nested(r.Data, "transaction"), "authority");
             return new CancelResult
             {
-                Authority = string.IsNullOrEmpty(ea) ? authority : ea,
+                Authority = string.IsNullOrEmpty(returnedAuthority) ? authority : returnedAuthority,
                 Cancelled = true,
                 Raw = r.Json
             };

@@ -126,7 +126,7 @@ namespace TalmeLia.Sdk
         private static WebhookEvent ParseCore(string rawBody, Func<string, string?> header,
             string secret, int toleranceSec, long? now)
         {
-            string hb = rawBody ?? string.Empty;
+            string body = rawBody ?? string.Empty;
 
             if (string.IsNullOrEmpty(secret))
             {
@@ -156,7 +156,7 @@ namespace TalmeLia.Sdk
                 throw missingSig;
             }
             // ابتدا امضا بررسی می‌شود، سپس بازهٔ زمانی.
-            if (!VerifyCore(hb, sig!, secret, ts, eventId ?? string.Empty))
+            if (!VerifyCore(body, sig!, secret, ts, eventId ?? string.Empty))
             {
                 TalmeLiaException mismatch = TalmeLiaException.Sdk("WEBHOOK_SIGNATURE_INVALID",
                     "امضای وب‌هوک معتبر نیست.", 0);
@@ -184,7 +184,7 @@ namespace TalmeLia.Sdk
                     throw expired;
                 }
             }
-            JsonElement raw = JsonUtil.ParseOrUndefined(hb);
+            JsonElement raw = JsonUtil.ParseOrUndefined(body);
             if (raw.ValueKind != JsonValueKind.Object)
             {
                 throw TalmeLiaException.Sdk("WEBHOOK_PAYLOAD_INVALID", "بدنهٔ وب‌هوک JSON معتبر نیست.", 0);
